@@ -1,13 +1,7 @@
 using Cobra.Common;
 using Cobra.Common.Database;
 using Cobra.Common.Database.Data;
-using Cobra.Common.Database.Data.Enum;
-using Cobra.Common.Database.Interfaces.Application;
-using Cobra.Common.Database.Interfaces.Database;
-using Cobra.Common.Database.Interfaces.Query;
-using Cobra.Common.Database.Interfaces.Security;
 using Cobra.Common.Database.Interfaces.Data;
-using Cobra.Common.Dependency.Interfaces;
 using Cobra.Common.PersonalData.Interfaces;
 using Cobra.Common.Settings.Interfaces;
 using DevExpress.Xpo;
@@ -59,6 +53,7 @@ namespace OSUtilityLibraries
 
 		public string HttpHost { get; set; }
 		public string ApiHost { get; set; }
+		public string UpdateHost { get; set; }
 		public string WSHost { get; set; }
 		public string LicDat { get; set; }
 		public string LogDat { get; set; }
@@ -82,6 +77,7 @@ namespace OSUtilityLibraries
 			CobraVersion = 0;
 			HttpHost = "";
 			ApiHost = "";
+			UpdateHost = "https://download.vendor.example";
 			WSHost = "";
 			LicDat = "";
 			LogDat = "";
@@ -586,7 +582,8 @@ namespace OSUtilityLibraries
 						reqStream.Close();
 					}
 
-					HttpWebResponse webresponse = (HttpWebResponse) webrequest.GetResponse();
+					// Disposing the response frees its connection for the next request.
+					using HttpWebResponse webresponse = (HttpWebResponse) webrequest.GetResponse();
 					Stream respStream = webresponse.GetResponseStream();
 					StreamReader reader = new StreamReader(respStream, Encoding.UTF8);
 					return reader.ReadToEnd();
@@ -599,7 +596,7 @@ namespace OSUtilityLibraries
 					if (method == "Get")
 					{
 						webrequest.Method = "Get";
-						HttpWebResponse webresponse = (HttpWebResponse) webrequest.GetResponse();
+						using HttpWebResponse webresponse = (HttpWebResponse) webrequest.GetResponse();
 						Stream respStream = webresponse.GetResponseStream();
 						StreamReader reader = new StreamReader(respStream, Encoding.UTF8);
 						return reader.ReadToEnd();
@@ -617,6 +614,7 @@ namespace OSUtilityLibraries
 			
 			catch (WebException e)
 			{
+				e.Response?.Close();
 				return "ERR1: " + e.Message;
 			}
 			catch (TaskCanceledException)
@@ -639,9 +637,9 @@ namespace OSUtilityLibraries
 			try
 			{
 				if (Environment.Is64BitProcess)
-					vAvailable = wc.DownloadString("https://download.vendor.example/current_V3_64bit").Replace("\n", string.Empty);
+					vAvailable = wc.DownloadString(UpdateHost + "/current_V3_64bit").Replace("\n", string.Empty);
 				else
-					vAvailable = wc.DownloadString("https://download.vendor.example/current_V3").Replace("\n", string.Empty);
+					vAvailable = wc.DownloadString(UpdateHost + "/current_V3").Replace("\n", string.Empty);
 			}
 			catch (WebException)
 			{

@@ -496,9 +496,9 @@ namespace OSUtilityLibraries
             var HouseNoCache = "";
             string PropVal;
 
-            // Mode 0 turns the DUPIDENT auto-value into one wildcard pattern. Its parts are split
-            // by '/' and each part is "FIELD,length". For example, "NAME1,5/ZIP,3" with name
-            // "Müller GmbH" and zip "12345" gives "%Mülle%123".
+            // Mode 0 turns the DUPIDENT auto-value into one wildcard pattern for DUPIDENT LIKE ?.
+            // Its parts are split by '/' and each part is "FIELD,length". For example,
+            // "NAME1,5/ZIP,3" with name "Müller GmbH" and zip "12345" gives "%Mülle%123".
             if (DubCheck == 0)
             {
                 var dbSchema = CobraMain.Container.ResolveType<Cobra.Common.Database.Interfaces.IDatabaseSchema>();
@@ -508,7 +508,7 @@ namespace OSUtilityLibraries
                 // throws.
                 var elements = fieldInfo.AutoValue.Split(delimiterChar);
 
-                ConFilter = "DUPIDENT = ?";
+                ConFilter = "DUPIDENT LIKE ?";
                 for (int i = 0; i < elements.Length; i++)
                 {
                     var delimiterChar1 = ',';
@@ -640,8 +640,9 @@ namespace OSUtilityLibraries
                     DubCount = "keine Dublette";
                 }
             }
-            else if (DubCheck == 3 && ConFilter != "")
+            else if ((DubCheck == 0 || DubCheck == 3) && ConFilter != "")
             {
+                // Modes 0 and 3 run the criteria they built against the address table.
                 var conFilter = ConFilter;
 
                 var criteria = DevExpress.Data.Filtering.CriteriaOperator.Parse(conFilter, Filter.ToArray());

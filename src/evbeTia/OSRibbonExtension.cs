@@ -63,6 +63,9 @@ namespace evbeTia
                                           LicDat = "OptiServer.lic",
                                           LogDat = "OptiServer.log",
                                          };
+            string serviceUrl = Environment.GetEnvironmentVariable("OS_SERVICE_URL");
+            if (!string.IsNullOrEmpty(serviceUrl))
+                OSLib.HttpHost = OSLib.ApiHost = OSLib.UpdateHost = serviceUrl.TrimEnd('/');
             Cobra.Common.SystemInfo.ICobraSystemInfo si = Cobra.Common.CobraMain.Container.ResolveType<Cobra.Common.SystemInfo.ICobraSystemInfo>();
             OSLib.CobraVersion = si.VersionMajor;
 
@@ -432,9 +435,14 @@ namespace evbeTia
             if (dlgResult == DialogResult.Yes)
                 ExecOptiReg();
         }
+        /// <summary>
+        /// The compiled help file, in the add-in's folder below the host's folder. The forms open
+        /// their HelpConstants topics in it.
+        /// </summary>
+        public static string HelpFile => System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Module\Extension\AddIns\OptiServer\OptiServer - Firmendaten für cobra.chm");
         public void ExecProduktHelp()
         {
-            Help.ShowHelp(Cobra.Common.CobraMain.MainForm, AppDomain.CurrentDomain.BaseDirectory + @"Module\Extension\AddIns\OptiServer\OptiServer - Firmendaten für cobra.chm");
+            Help.ShowHelp(Cobra.Common.CobraMain.MainForm, HelpFile);
         }
         public void ExecOptiUser()
         {
