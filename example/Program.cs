@@ -62,8 +62,7 @@ namespace Example
             Controls.Add(grid);
             Controls.Add(ribbon);
             ChangeState();
-            // Back from a window of the add-in (e.g. the import), the grid shows the table anew.
-            Activated += (s, e) => ChangeState();
+            CobraMain.UnitOfWorkProvider.DefaultUnitOfWork.Committed += (s, e) => ShowAddresses();
         }
 
         /// <summary>Loads every IExternalModule that the assemblies in folder export.</summary>
@@ -109,7 +108,11 @@ namespace Example
             var scheduler = SynchronizationContext.Current == null ? TaskScheduler.Default : TaskScheduler.FromCurrentSynchronizationContext();
             foreach (var command in Modules.SelectMany(m => m.Tabs).SelectMany(t => t.Groups).SelectMany(g => g.Commands))
                 command.StateChanged(CommandStates.CobraLoaded, scheduler);
+            ShowAddresses();
+        }
 
+        private void ShowAddresses()
+        {
             var table = new DataTable();
             foreach (string field in data.Fields.Keys.Where(f => f != "ADDRESSGUID"))
                 table.Columns.Add(field);

@@ -21,6 +21,9 @@ namespace DevExpress.Xpo
             if (!changed.Contains(obj)) changed.Add(obj);
         }
 
+        /// <summary>Raised after CommitChanges saved the objects.</summary>
+        public event EventHandler Committed;
+
         internal IEnumerable<T> Objects<T>() => stored.OfType<T>();
 
         public T GetObjectByKey<T>(object key) where T : XPBaseObject
@@ -42,6 +45,7 @@ namespace DevExpress.Xpo
                 obj.Saved();
             }
             changed.Clear();
+            Committed?.Invoke(this, EventArgs.Empty);
         }
     }
 
