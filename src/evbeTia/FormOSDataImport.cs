@@ -74,15 +74,18 @@ namespace evbeTia
             Text = "Firmendaten importieren";
             StartPosition = FormStartPosition.Manual;
 
-            foreach (DataGridView dg in new[] { dgExports, dgRecords })
+            foreach (DataGridView dg in new[] { dgExports, dgRecords, dgMapping })
             {
-                dg.ReadOnly = true;
                 dg.AllowUserToAddRows = false;
                 dg.AllowUserToDeleteRows = false;
                 dg.RowHeadersVisible = false;
+                dg.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
+            }
+            foreach (DataGridView dg in new[] { dgExports, dgRecords })
+            {
+                dg.ReadOnly = true;
                 dg.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
                 dg.MultiSelect = false;
-                dg.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             }
             dgExports.Columns.Add("Name", "Export");
             dgExports.Columns.Add("Status", "Status");
@@ -100,10 +103,6 @@ namespace evbeTia
             dgRecords.Columns.Add("Persons", "Personen");
             dgRecords.Columns.Add("DubCount", "Dublette");
 
-            dgMapping.AllowUserToAddRows = false;
-            dgMapping.AllowUserToDeleteRows = false;
-            dgMapping.RowHeadersVisible = false;
-            dgMapping.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             dgMapping.Columns.Add("F_OS", "Feld");
             dgMapping.Columns.Add("F_cobraLog", "CRM-Feld");
             dgMapping.Columns.Add("F_cobraLogLen", "max. Länge");
