@@ -146,6 +146,22 @@ namespace Tests
         }
 
         [Fact]
+        public void FillDubCountJoinsTheIdToTheOtherFields()
+        {
+            using var host = new Host();
+            var settings = Settings(("CompanyName1", "NAME1", 0, true), ("ID", "OSID", 0, true));
+            OSCompSimpleData same = Record("Nordlicht Software GmbH", "20457", "Hafenstraße", "12");
+            OSCompSimpleData other = Record("Nordlicht Software GmbH", "20457", "Hafenstraße", "12");
+            same.ID = 100002;
+            other.ID = 100003;
+
+            same.FillDubCount(settings, 3);
+            other.FillDubCount(settings, 3);
+
+            Assert.Equal(("Dublette", "keine Dublette"), (same.DubCount, other.DubCount));
+        }
+
+        [Fact]
         public void IsAddressBlackListedComparesStreetWithHouseNumber()
         {
             using var host = new Host();
@@ -191,6 +207,11 @@ namespace Tests
                 (hanse.PersCount, hanse.PersGender, hanse.PersTitle, hanse.PersFirstname, hanse.PersLastname, hanse.PersPositions));
             Assert.Equal(("Speicherstadt", "5", "20457", "46.90"), (hanse.Street, hanse.HouseNo, hanse.ZipCode, hanse.BrancheCode));
             Assert.Equal((0, (string)null), (records[2].PersCount, records[2].PersLastname));
+
+            // A record without key figures, and an export without records.
+            var other = new OptiServerLib { ApiHost = Host.ServiceUrl, ApiToken = Host.Service.ConnectorKey(Host.OtherUserEmail) };
+            Assert.Equal(("Rhein Dienstleistung GmbH", null, null), other.GetDownload("e-2001").Select(r => (r.CompanyNameFull, r.FoundationDate, r.LegalForm)).Single());
+            Assert.Empty(other.GetDownload("e-2002"));
         }
 
         private class Row

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using evbeTia;
@@ -120,6 +121,11 @@ namespace Tests
                 Host.Finish(done);
                 Assert.True(shown);
 
+                // An installed 10.0.0 is newer than the served 3.0.0: versions compare by number.
+                lib.CurrentVersion = "10.0.0";
+                Host.Finish(host.Run(() => shown = lib.OptiUpdateCheck()));
+                Assert.False(shown);
+
                 lib.UpdateHost = "http://127.0.0.1:1";
                 Host.Finish(host.Run(() => shown = lib.OptiUpdateCheck()));
                 Assert.False(shown);
@@ -141,6 +147,26 @@ namespace Tests
             lib.SSEPush("data:später");
             Assert.Equal("offen|später", events.Last().Name + "|" + events.Last().Data);
             Assert.Equal(3, events.Count);
+
+            // Data that is no JSON raises no event and keeps the events before it from coming again.
+            lib.SSEPush("event:export-ready\ndata:{\"export_id\":\"e-10\n");
+            lib.SSEPush("event:ping\ndata:weiter\n");
+            Assert.Equal(new[] { "offen|später", "ping|weiter" }, events.Skip(2).Select(e => e.Name + "|" + e.Data));
+        }
+
+        [Fact]
+        public void EventStreamReadsLinesAcrossChunks()
+        {
+            var lib = new OptiServerLib { SSEsource = new CancellationTokenSource(2000) };
+            var events = new List<SSEvent>();
+            lib.SSE_OnMessage += events.Add;
+            // The line and its "ü" both cross the end of the first 2048 bytes read.
+            string text = "event:export-ready\ndata:{\"export_id\":\"e-1001\",\"name\":\"" + new string('x', 2048 - 56) + "Müller\"}\n";
+
+            lib.ReadStreamForever(new MemoryStream(Encoding.UTF8.GetBytes(text)));
+
+            Assert.Equal("e-1001", events.Single().ExportId);
+            Assert.EndsWith("xMüller\"}", events.Single().Data);
         }
 
         [Fact]

@@ -163,7 +163,7 @@ namespace OSUtilityLibraries
 			// which is why results are checked by their first three characters.
 			jsondoc = HttpRequest("Get", "api/exports", Encoding.ASCII.GetBytes(""));
 
-			if (jsondoc.Substring(0, 3) != "ERR")
+			if (jsondoc != "" && !jsondoc.StartsWith("ERR"))
 			{
 				JObject jsonExport = JObject.Parse(jsondoc);
 
@@ -184,7 +184,7 @@ namespace OSUtilityLibraries
 
 			jsondoc = HttpRequest("Get", "api/users", Encoding.ASCII.GetBytes(""));
 
-			if (jsondoc != "" && jsondoc.Substring(0, 3) != "ERR")
+			if (jsondoc != "" && !jsondoc.StartsWith("ERR"))
 			{
 				uidat = JsonConvert.DeserializeObject<UserInfo>(jsondoc);
 			}
@@ -204,7 +204,7 @@ namespace OSUtilityLibraries
 
 			jsondoc = HttpRequest("Get", "api/exports/" + ExportID, Encoding.ASCII.GetBytes(""));
 
-			if (jsondoc != "" && jsondoc.Substring(0, 3) != "ERR")
+			if (jsondoc != "" && !jsondoc.StartsWith("ERR"))
 			{
 				jsonExport = JsonConvert.DeserializeObject<OSExports>(jsondoc);
 			}
@@ -226,15 +226,15 @@ namespace OSUtilityLibraries
 				jsondoc = HttpRequest("Get", "api/exports/dummy?fileType=JSON", Encoding.ASCII.GetBytes(""));
 			}
 
-			if (jsondoc != "" && jsondoc.Substring(0, 3) != "ERR")
+			if (jsondoc != "" && !jsondoc.StartsWith("ERR"))
 			{
 				lContent = JsonConvert.DeserializeObject<List<OSCompData>>(jsondoc);
 
 				for (int i = 0; i < lContent.Count; i++)
 				{
 					// Flattens each nested company record into one row for the import grid.
-					// Address, Coordinate, Admin and KeyFigures are read without a null check on
-					// the object itself, so each must be present in every record.
+					// Address, Coordinate and Admin are read without a null check on the object
+					// itself, so each must be present in every record.
 					OSCompSimpleData x = new OSCompSimpleData
 					{
 							ID = lContent[i].ID,
@@ -293,9 +293,9 @@ namespace OSUtilityLibraries
 						x.Url = lContent[i].Communication.Url;
 					}
 
-					x.FoundationDate = lContent[i].KeyFigures.FoundingDate;
+					x.FoundationDate = lContent[i].KeyFigures?.FoundingDate;
 
-					if (lContent[i].KeyFigures.LegalForm != null)
+					if (lContent[i].KeyFigures?.LegalForm != null)
 					{
 						x.LegalForm = lContent[i].KeyFigures.LegalForm;
 						x.SalesTaxID = lContent[i].KeyFigures.SalesTaxID;
@@ -414,7 +414,7 @@ namespace OSUtilityLibraries
 			string jsondoc;
 			jsondoc = HttpRequest("Post", "api/upload-lists/", Encoding.UTF8.GetBytes(data));
 
-			if (jsondoc.Substring(0, 3) != "ERR")
+			if (!jsondoc.StartsWith("ERR"))
 				return 0;
 			else
 				return 1;
@@ -426,7 +426,7 @@ namespace OSUtilityLibraries
 
 			jsondoc = HttpRequest("Post", "api/users/otp/", Encoding.UTF8.GetBytes(""));
 
-			if (jsondoc.Substring(0, 3) != "ERR")
+			if (jsondoc != "" && !jsondoc.StartsWith("ERR"))
 			{
 				JObject jsonOTP = JObject.Parse(jsondoc);
 
@@ -532,7 +532,7 @@ namespace OSUtilityLibraries
 			{
 				jsondoc = HttpRequest("Get", "api/advertising-objectors", Encoding.ASCII.GetBytes(""));
 
-				if (jsondoc.Substring(0, 3) != "ERR")
+				if (jsondoc != "" && !jsondoc.StartsWith("ERR"))
 				{
 					List<string> lContent = JsonConvert.DeserializeObject<List<string>>(jsondoc);
 
@@ -647,10 +647,9 @@ namespace OSUtilityLibraries
 
 			}
 
-			// Ordinal string comparison, not numeric. "3.10.0" sorts before "3.9.0", so a
-			// two-digit part can hide a newer version. When the check fails, the current version
-			// is assumed and no dialog appears.
-			if (string.Compare(CurrentVersion, vAvailable) < 0)
+			// The parts compare as numbers, so "3.10.0" is newer than "3.9.0". When the check
+			// fails, the current version is assumed and no dialog appears.
+			if (new Version(CurrentVersion) < new Version(vAvailable))
 			{
 				bUpdAvail = true;
 
@@ -702,7 +701,10 @@ namespace OSUtilityLibraries
 		public async void ReadStreamForever(Stream stream)
 		{
 			var encoder = new System.Text.UTF8Encoding();
+			var decoder = encoder.GetDecoder();
 			var buffer = new byte[2048];
+			var chars = new char[2048];
+			string rest = "";
 			while (true)
 			{
 				try
@@ -714,10 +716,12 @@ namespace OSUtilityLibraries
 						int len = await stream.ReadAsync(buffer, 0, 2048, SSEsource.Token);
 						if (len > 0)
 						{
-							var text = encoder.GetString(buffer, 0, len);
 							// A 2048-byte chunk can end inside a line or inside a multi-byte
-							// character. Split lines are queued as separate entries.
-							SSEPush(text);
+							// character. The decoder keeps a cut character for the next chunk,
+							// and a cut line waits in rest until its end arrives.
+							var text = rest + new string(chars, 0, decoder.GetChars(buffer, 0, len, chars, 0));
+							rest = text.Substring(text.LastIndexOf('\n') + 1);
+							SSEPush(text.Substring(0, text.Length - rest.Length));
 						}
 					}
 				}
@@ -787,7 +791,17 @@ namespace OSUtilityLibraries
 					sse.Data = line.Replace("data:", string.Empty);
 					if (sse.Name == "export-ready")
 					{
-						JObject jsonExport = JObject.Parse(sse.Data);
+						JObject jsonExport;
+						try
+						{
+							jsonExport = JObject.Parse(sse.Data);
+						}
+						catch (JsonReaderException)
+						{
+							// Data that is no JSON raises no event. The lines handled before it
+							// are still removed below.
+							continue;
+						}
 						// ExportId is set only when "export_id" is the first property of the data
 						// object.
 						if (jsonExport.First.Path == "export_id")

@@ -583,6 +583,7 @@ namespace OSUtilityLibraries
                                     if (map.F_OSLog == "ID")
                                     {
                                         Filter.Add(PropVal);
+                                        if (ConFilter != "") ConFilter += "AND ";
                                         ConFilter += map.F_cobraLog + " = ? ";
                                     } else {
                                         Filter.Add(PropVal + "%");
@@ -814,9 +815,10 @@ namespace OSUtilityLibraries
                 }
                 catch (Exception exception)
                 {
-                    // A failed commit or keyword step is swallowed. The person import below still
-                    // runs with whatever ID the company has.
+                    // A failed keyword step is swallowed. A failed commit ends this record's
+                    // import, so no person is linked to an unsaved company.
                     var s = exception.Message;
+                    if (CobraID.Count == 0) return;
                 }
 
                 // Person/en
