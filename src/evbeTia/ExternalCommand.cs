@@ -129,7 +129,7 @@ namespace evbeTia
             get { return _visible; }
             set
             {
-                _visible = _optireg;
+                _visible = value;
                 OnPropertyChanged(nameof(Visible));
             }
         }

@@ -161,10 +161,8 @@ namespace evbeTia
 		/// <returns>An instance of the <see cref="Keys"/> that contains the keycode and modifiers</returns>
 		private Keys AddModifiers(Keys key)
 		{
-			// For Caps Lock the low bit means the toggle is on. For the other keys a negative
-			// value, meaning the high bit is set, means the key is held down.
-			if ((GetKeyState(VK_CAPITAL) & 1) != 0)
-				key |= Keys.Capital;
+			// A negative value, meaning the high bit is set, means the key is held down. Caps
+			// Lock has no modifier bit in Keys, so it is not added.
 			if ((GetKeyState((int)VK_SHIFT)) < 0)
 				key |= Keys.Shift;
 			if ((GetKeyState((int)VK_CONTROL)) < 0)

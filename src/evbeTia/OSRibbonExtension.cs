@@ -419,10 +419,10 @@ namespace evbeTia
                     }
                 }
             }
-            else
+            else if (CountALL == 0)
                 MessageBox.Show("Sie haben aktuell keinen Werbeverweigerer in ihrem Bestand!", "OptiServer - Recherche Werbeverweigerer", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
-            Cursor.Current = Cursors.WaitCursor;
+            Cursor.Current = Cursors.Default;
         }
         public void ExecProduktInfo()
         {
@@ -481,7 +481,9 @@ namespace evbeTia
                     // OptiUserInfo are rebuilt from disk.
                     SetOSActivation(0);
                     GetOSActivation();
-                    MessageBox.Show("Der OptiServer-Zugang ist jetzt auf '" + OptiUserInfo.Firstname + " " + OptiUserInfo.Lastname + "' personalisiert!", "OptiServer - Firmendaten für cobra - User-Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    // The reload gives no user when the file could not be written or the token is refused.
+                    if (OptiUserInfo != null)
+                        MessageBox.Show("Der OptiServer-Zugang ist jetzt auf '" + OptiUserInfo.Firstname + " " + OptiUserInfo.Lastname + "' personalisiert!", "OptiServer - Firmendaten für cobra - User-Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
             else
@@ -662,8 +664,11 @@ namespace evbeTia
                         sda = new System.Data.SqlClient.SqlDataAdapter(command);
                         sda.Fill(dtALL);
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        // CountALL -1 keeps ExecBlacklist from reporting that there are none.
+                        CountALL = -1;
+                        MessageBox.Show("Fehler bei der Recherche der Werbeverweigerer!\n" + e.Message, "", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
             }
