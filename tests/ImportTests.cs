@@ -209,7 +209,7 @@ namespace Tests
             Assert.Equal((0, (string)null), (records[2].PersCount, records[2].PersLastname));
 
             // A record without key figures, and an export without records.
-            var other = new OptiServerLib { ApiHost = Host.ServiceUrl, ApiToken = Host.Service.ConnectorKey(Host.OtherUserEmail) };
+            OptiServerLib other = ServiceTests.Lib(Host.Service.ConnectorKey(Host.OtherUserEmail));
             Assert.Equal(("Rhein Dienstleistung GmbH", null, null), other.GetDownload("e-2001").Select(r => (r.CompanyNameFull, r.FoundationDate, r.LegalForm)).Single());
             Assert.Empty(other.GetDownload("e-2002"));
         }

@@ -30,7 +30,7 @@ namespace Tests
             return text;
         }
 
-        private static OptiServerLib Lib(string token) =>
+        internal static OptiServerLib Lib(string token) =>
             new OptiServerLib { ApiHost = Host.ServiceUrl, HttpHost = Host.ServiceUrl, CompanyKey = Host.CompanyKey, ApiToken = token };
 
         [Fact]
