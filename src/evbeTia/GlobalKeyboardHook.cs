@@ -163,11 +163,11 @@ namespace evbeTia
 		{
 			// A negative value, meaning the high bit is set, means the key is held down. Caps
 			// Lock has no modifier bit in Keys, so it is not added.
-			if ((GetKeyState((int)VK_SHIFT)) < 0)
+			if (GetKeyState(VK_SHIFT) < 0)
 				key |= Keys.Shift;
-			if ((GetKeyState((int)VK_CONTROL)) < 0)
+			if (GetKeyState(VK_CONTROL) < 0)
 				key |= Keys.Control;
-			if ((GetKeyState((int)VK_MENU)) < 0)
+			if (GetKeyState(VK_MENU) < 0)
 				key |= Keys.Alt;
 			return key;
 		}
@@ -185,7 +185,7 @@ namespace evbeTia
 		private static extern int CallNextHookEx(IntPtr hhk, int code, int wParam, ref KeyBoardHookStruct lParam);
 
 		[DllImport("user32.dll")]
-		private static extern IntPtr SetWindowsHookEx(int idHook, LLKeyboardHook callback, IntPtr hInstance, uint theardID);
+		private static extern IntPtr SetWindowsHookEx(int idHook, LLKeyboardHook callback, IntPtr hInstance, uint threadID);
 
 		[DllImport("user32.dll")]
 		private static extern bool UnhookWindowsHookEx(IntPtr hInstance);
