@@ -713,7 +713,7 @@ namespace OSUtilityLibraries
 					{
 						SSEsource.Token.ThrowIfCancellationRequested();
 
-						int len = await stream.ReadAsync(buffer, 0, 2048, SSEsource.Token);
+						int len = await stream.ReadAsync(buffer, 0, buffer.Length, SSEsource.Token);
 						if (len > 0)
 						{
 							// A 2048-byte chunk can end inside a line or inside a multi-byte
@@ -761,8 +761,7 @@ namespace OSUtilityLibraries
 		{
 			var lines = Queue;
 			SSEvent sse = null;
-			int processCounter = 0;
-			int indexx = -1;
+			int lastDataLine = -1;
 
 			for (int i = 0; i < lines.Count; i++)
 			{
@@ -811,22 +810,21 @@ namespace OSUtilityLibraries
 					// Raised without a null check, so a handler must be attached before events
 					// arrive.
 					SSE_OnMessage(sse);
-					processCounter++;
-					indexx = i;
+					lastDataLine = i;
 
 				}
 			}
 
-			if (indexx >= 0)
+			if (lastDataLine >= 0)
 			{
 				// Removes the lines before the last processed data line; that data line itself
 				// stays in the queue.
-				lines.RemoveRange(0, indexx);
+				lines.RemoveRange(0, lastDataLine);
 			}
 		}
 
 
-		public bool AcceptALlCertifications(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
+		public bool AcceptValidCertificates(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
 		{
 			// Accepts a server certificate only when there is no SSL policy error.
 			return errors == SslPolicyErrors.None;
