@@ -503,16 +503,14 @@ namespace OSUtilityLibraries
             {
                 var dbSchema = CobraMain.Container.ResolveType<Cobra.Common.Database.Interfaces.IDatabaseSchema>();
                 var fieldInfo = dbSchema.GetFieldByLogicalName("ADDRESSES", "DUPIDENT");
-                var delimiterChar = '/';
                 // Each element needs a numeric length after the comma, or Convert.ToInt32 below
                 // throws.
-                var elements = fieldInfo.AutoValue.Split(delimiterChar);
+                var elements = fieldInfo.AutoValue.Split('/');
 
                 ConFilter = "DUPIDENT LIKE ?";
                 for (int i = 0; i < elements.Length; i++)
                 {
-                    var delimiterChar1 = ',';
-                    var subelements = elements[i].Split(delimiterChar1);
+                    var subelements = elements[i].Split(',');
                     // Person name parts add only a wildcard, because a company record has no
                     // person name at this point.
                     if (subelements[0] == "FIRSTNAME0" || subelements[0] == "LASTNAME0")
@@ -644,14 +642,12 @@ namespace OSUtilityLibraries
             else if ((DubCheck == 0 || DubCheck == 3) && ConFilter != "")
             {
                 // Modes 0 and 3 run the criteria they built against the address table.
-                var conFilter = ConFilter;
-
-                var criteria = DevExpress.Data.Filtering.CriteriaOperator.Parse(conFilter, Filter.ToArray());
-                var obPeople = new DevExpress.Xpo.XPCollection<Cobra.Common.Database.Data.Address>(uow, criteria);
+                var criteria = DevExpress.Data.Filtering.CriteriaOperator.Parse(ConFilter, Filter.ToArray());
+                var duplicates = new DevExpress.Xpo.XPCollection<Cobra.Common.Database.Data.Address>(uow, criteria);
                 // Only the first found address is used as the duplicate.
-                if (obPeople.Count > 0)
+                if (duplicates.Count > 0)
                 {
-                    AdrID = obPeople[0].ID;
+                    AdrID = duplicates[0].ID;
                     DubCount = "Dublette";
                 } else
                 {
@@ -813,11 +809,10 @@ namespace OSUtilityLibraries
                         keywordManager.AddKeyword(Keyword, Cobra.Common.Database.BusinessObjects.Data.AddressScope.Address);
                     }
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     // A failed keyword step is swallowed. A failed commit ends this record's
                     // import, so no person is linked to an unsaved company.
-                    var s = exception.Message;
                     if (CobraID.Count == 0) return;
                 }
 

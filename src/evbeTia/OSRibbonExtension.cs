@@ -396,9 +396,8 @@ namespace evbeTia
                                 cmd.CommandText = "update dbo.OptiServerChange set osc_check = 1";
                                 cmd.ExecuteNonQuery();
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
-                                string eErr = e.Message;
                                 MessageBox.Show("Fehler bei der Recherche der Werbeverweigerer!", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
                         }
