@@ -1,4 +1,4 @@
-// J2 register, J8 product info and J9 help, run through the example host as a user runs them.
+// Registration, product info and help, run through the example host as a user runs them.
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -14,7 +14,8 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The jobs that talk to the company-data service: J1 with a token, J3, J4, J10, J11.</summary>
+    /// <summary>The jobs that talk to the company-data service: the ribbon with a token,
+    /// personalising, the portal login, the update check and the event stream.</summary>
     public class ServiceTests
     {
         private static readonly string[] Personal = { "OSImport", "OSExport", "OSBlacklist" };
