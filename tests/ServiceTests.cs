@@ -161,13 +161,15 @@ namespace Tests
             var lib = new OptiServerLib { SSEsource = new CancellationTokenSource(2000) };
             var events = new List<SSEvent>();
             lib.SSE_OnMessage += events.Add;
-            // The line and its "ü" both cross the end of the first 2048 bytes read.
-            string text = "event:export-ready\ndata:{\"export_id\":\"e-1001\",\"name\":\"" + new string('x', 2048 - 56) + "Müller\"}\n";
+            // The line and a four-byte character cross the end of the first 2048 bytes read; the
+            // next read then decodes into 2049 characters.
+            string name = new string('x', 2045 - 54) + "\U0001F600" + new string('y', 2047) + "Müller";
+            string text = "event:export-ready\ndata:{\"export_id\":\"e-1001\",\"name\":\"" + name + "\"}\n";
 
             lib.ReadStreamForever(new MemoryStream(Encoding.UTF8.GetBytes(text)));
 
             Assert.Equal("e-1001", events.Single().ExportId);
-            Assert.EndsWith("xMüller\"}", events.Single().Data);
+            Assert.EndsWith(name + "\"}", events.Single().Data);
         }
 
         [Fact]

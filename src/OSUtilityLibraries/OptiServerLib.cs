@@ -703,7 +703,7 @@ namespace OSUtilityLibraries
 			var encoder = new System.Text.UTF8Encoding();
 			var decoder = encoder.GetDecoder();
 			var buffer = new byte[2048];
-			var chars = new char[2048];
+			var chars = new char[encoder.GetMaxCharCount(buffer.Length)];
 			string rest = "";
 			while (true)
 			{
